@@ -204,15 +204,17 @@ namespace syvaRio
                     // run is only attempted for a registered task.
                     p.StartInfo = new ProcessStartInfo("schtasks", @"/query /tn ""telvinex\telvinex_Updater""") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true };
                     p.Start();
-                    p.WaitForExit();
-                    if (p.ExitCode == 0)
+                    await Task.Run(() => p.WaitForExit());
+                    int exitCode = p.ExitCode;
+                    p.Dispose();
+                    if (exitCode == 0)
                     {
                         ProcessStartInfo psi = new ProcessStartInfo("schtasks", @"/run /tn ""telvinex\telvinex_Updater""");
                         psi.CreateNoWindow = true;
                         psi.UseShellExecute = false;
                         // The run is not awaited; completion is detected through the success file
                         // written by the updater.
-                        Process.Start(psi);
+                        Process.Start(psi).Dispose();
                         Log("INFO", "Update signal sent to schtasks", "Signal de mise à jour envoyé à schtasks");
                         updateTriggered = true;
                     }
