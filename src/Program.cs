@@ -17,6 +17,7 @@ namespace syvaRio
         private static readonly string LogFile = Path.Combine(DataRoot, "telvinex_debug.log");
         private static readonly string LogBackup = Path.Combine(DataRoot, "telvinex_debug.log.old");
         private static readonly string IconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telvinex.ico");
+        private static readonly TimeSpan UpdateTimeout = TimeSpan.FromMinutes(30);
         /// <summary>
         /// Evaluated once at startup from the UI culture; any "fr" variant selects French.
         /// </summary>
@@ -233,10 +234,17 @@ namespace syvaRio
                     return;
                 }
 
-                // Polls once a second with no timeout; the dialog closes only when the updater
-                // creates the success file, so a failed update leaves this window open.
+                // Polls once a second until the updater creates the success file; an update that
+                // fails or outlasts UpdateTimeout closes the dialog and is not reported as a success.
+                DateTime deadline = DateTime.Now + UpdateTimeout;
                 while (!File.Exists(SuccessFile))
                 {
+                    if (DateTime.Now > deadline)
+                    {
+                        Log("ERROR", "Update did not finish in time", "La mise à jour ne s'est pas terminée à temps");
+                        updateTriggered = false;
+                        break;
+                    }
                     await Task.Delay(1000);
                 }
                 progressForm.Close();
@@ -244,7 +252,7 @@ namespace syvaRio
 
             progressForm.ShowDialog();
 
-            // Only reports that the task was started, not that the update completed.
+            // Reports that the task was started and wrote the success file before the timeout.
             return updateTriggered;
         }
 

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace syvaRio.Tests
@@ -17,9 +19,29 @@ namespace syvaRio.Tests
         const string Offer = "telvinex Update Available";
         const string Launched = "INFO Launching OVD application and exiting";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+        static readonly Type Program = Assembly.LoadFrom(Path.Combine(Bin, "syvaRio.exe")).GetType("syvaRio.Program");
         static readonly string LogFile = Path.Combine(Data, "telvinex_debug.log");
         static readonly string ReadyFile = Path.Combine(Data, "update.ready");
         static readonly string SuccessFile = Path.Combine(Data, "update.success");
+
+        // Mono resumes every await of a form on the first thread that made one, so the launcher's code
+        // that runs in this process runs on one lasting STA thread.
+        static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+
+        static LauncherTests()
+        {
+            Thread ui = new Thread(() => { foreach (Action work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        static Task OnUi(Action work)
+        {
+            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            UiWork.Add(() => { work(); done.SetResult(true); });
+            return done.Task;
+        }
 
         public LauncherTests()
         {
@@ -39,7 +61,7 @@ namespace syvaRio.Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(Bin, "syvaRio.exe")) { UseShellExecute = false, WorkingDirectory = "/" };
             psi.EnvironmentVariables["LANG"] = "C";
-            psi.EnvironmentVariables["PATH"] += ":" + Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+            psi.EnvironmentVariables["PATH"] += ":" + Stubs;
             setup?.Invoke(psi);
             Process launcher = Process.Start(psi);
             List<string> titles = Answer(() => launcher.HasExited, no);
@@ -113,11 +135,8 @@ namespace syvaRio.Tests
         {
             using (new Mutex(true, "Global\\syvaRio_Mutex"))
             {
-                Thread main = new Thread(() => Assembly.LoadFrom(Path.Combine(Bin, "syvaRio.exe")).GetType("syvaRio.Program")
-                    .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
-                main.SetApartmentState(ApartmentState.STA);
-                main.Start();
-                Assert.Equal(new[] { "telvinex" }, Answer(() => !main.IsAlive));
+                Task main = OnUi(() => Program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
+                Assert.Equal(new[] { "telvinex" }, Answer(() => main.IsCompleted));
             }
             Assert.Empty(Logged());
             Assert.Equal(0, Clients());
@@ -158,6 +177,23 @@ namespace syvaRio.Tests
             Assert.False(File.Exists(ReadyFile));
             Assert.False(File.Exists(SuccessFile));
             Assert.Equal(1, Clients());
+        }
+
+        // The wizard runs in this process (LaunchOVD would end it), with a short timeout and a task that fails.
+        [Fact]
+        public void EndsTheWizardWhenTheTaskFails()
+        {
+            Program.GetField("UpdateTimeout", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, TimeSpan.FromSeconds(2));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path + ":" + Stubs);
+            Environment.SetEnvironmentVariable("SCHTASKS_FOLDER", Path.GetFullPath(Path.Combine(Bin, "../../../tasks")));
+            bool? updated = null;
+            Task wizard = OnUi(() => updated = (bool)Program.GetMethod("RunUpdateWizard", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
+            SpinWait.SpinUntil(() => wizard.IsCompleted, 20000);
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("SCHTASKS_FOLDER", null);
+            Assert.False(updated);
+            Assert.Equal(new[] { "INFO Update signal sent to schtasks", "ERROR Update did not finish in time" }, Logged());
         }
 
         [Theory]
